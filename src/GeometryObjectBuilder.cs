@@ -23,7 +23,7 @@ namespace NavisToCadLib
         static CSMatrixD m_DimScaleMatr;
         CSMatrixD m_MeshTransform;
         public Dictionary<CSMesh, CSMatrixD> MeshList { get; set; }
-        public float DimMultiplicator { get; set; }
+        public float DimMultiplicator { get; set; } = 1f;
         double[] m_mat;
 
         Autodesk.Navisworks.Api.Color m_Color;
@@ -31,8 +31,8 @@ namespace NavisToCadLib
 
         public GeometryObjectBuilder()
         {
-            // DimMultiplicator is still 0 here, so this scaling matrix is all zero until Build
-            // sets it again.
+            // DimMultiplicator still holds its default 1 (millimetres) here; Build sets this
+            // scaling matrix again from the multiplier for the model's units.
             m_DimScaleMatr = new CSMatrixD(true);
             m_DimScaleMatr.SetToScaling(this.DimMultiplicator, this.DimMultiplicator, this.DimMultiplicator);
         }
@@ -85,7 +85,7 @@ namespace NavisToCadLib
                     if (!Mesh.IsEmpty)
                     {
                         // Reset from the current DimMultiplicator, because the constructor built
-                        // this matrix while the multiplier was still 0.
+                        // this matrix from the default 1.
                         m_DimScaleMatr.SetToScaling(this.DimMultiplicator, this.DimMultiplicator, this.DimMultiplicator);
 
                         m_MeshTransform = new CSMatrixD(true);

@@ -16,7 +16,7 @@ namespace NavisToCadLib
     class LandSurfaceGeomBuilder : InwSimplePrimitivesCB
     {
         InwLTransform3f m_CurrentTransformMatrix;
-        public float DimMultiplicator { get; set; }
+        public float DimMultiplicator { get; set; } = 1f;
       
         /// <summary>
         /// Each point is stored only once; LandSurfaces holds three indices into this list for each
