@@ -262,7 +262,7 @@ namespace NavisToCadLib
             if (units == Autodesk.Navisworks.Api.Units.Meters)
                 m_GeomBuilder.DimMultiplicator = 1000f;
             if (units == Autodesk.Navisworks.Api.Units.Centimeters)
-                m_GeomBuilder.DimMultiplicator = 100f;
+                m_GeomBuilder.DimMultiplicator = 10f;
             if (units == Autodesk.Navisworks.Api.Units.Feet)
                 m_GeomBuilder.DimMultiplicator = 304.8f;
             if (units == Autodesk.Navisworks.Api.Units.Inches)
@@ -529,7 +529,7 @@ namespace NavisToCadLib
             if (units == Autodesk.Navisworks.Api.Units.Meters)
                 m_GeomSurfaceBuilder.DimMultiplicator = 1000f;
             if (units == Autodesk.Navisworks.Api.Units.Centimeters)
-                m_GeomSurfaceBuilder.DimMultiplicator = 100f;
+                m_GeomSurfaceBuilder.DimMultiplicator = 10f;
             if (units == Autodesk.Navisworks.Api.Units.Feet)
                 m_GeomSurfaceBuilder.DimMultiplicator = 304.8f;
             if (units == Autodesk.Navisworks.Api.Units.Inches)

@@ -11,6 +11,7 @@ namespace Tests
     {
         [Theory]
         [InlineData("Meters", 1000)]
+        [InlineData("Centimeters", 10)]
         [InlineData("Millimeters", 1)]
         public void MeshIsScaledPlacedColouredAndTwoSided(string units, int scale)
         {
