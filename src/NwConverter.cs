@@ -561,10 +561,10 @@ namespace NavisToCadLib
             while (enumerator.MoveNext())
             {
                 ModelItem item = enumerator.Current;
-                element.AddChild(item.DisplayName);
+                CSElement child = element.AddChild(item.DisplayName);
 
                 // Раздел [Поверхности]
-                element.AddParameter("SYS_CATEGORY_GROUP", "Поверхность", "Группа данных", "Surface"); // 1
+                child.AddParameter("SYS_CATEGORY_GROUP", "Поверхность", "Группа данных", "Surface"); // 1
             }
 
             Publisher.PublishSurfaceObjects(element);

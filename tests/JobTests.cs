@@ -109,6 +109,7 @@ namespace Tests
             var surface = Objects("LandSurface");
             Assert.Equal(new[] { "Рельеф", "Участок 1", "Участок 2" }, Names(surface));
             Assert.All(surface.Skip(1), o => Assert.Equal((int)surface[0].Attribute("id"), (int)o.Attribute("owner")));
+            Assert.All(surface, o => Assert.Equal("Surface", Param(o, "SYS_CATEGORY_GROUP", "description")));
             XElement land = surface[1].Element("land");
             Assert.Equal("0 0 0 10 0 0 10 10 1 0 10 1", (string)land.Element("points"));
             Assert.Equal("0 1 2 0 2 3", (string)land.Element("triangles"));
