@@ -454,9 +454,8 @@ namespace NavisToCadLib
             // publish first as new object
             if (PublishElementTree)
             {
-                // Saves CommonOwnerObjId and restores it into HierarchyOwnerObjId after
-                // publishing.
-                int oldIdOwner = Publisher.CommonOwnerObjId;
+                // Saves HierarchyOwnerObjId and restores it after publishing.
+                int oldIdOwner = Publisher.HierarchyOwnerObjId;
                 // If no display name was found, the base class name taken from the
                 // "LcOaSceneBaseClassName" property is used instead; that may still be empty.
                 if (element.Name == "" || element.Name == null)
