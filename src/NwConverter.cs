@@ -207,9 +207,10 @@ namespace NavisToCadLib
             }
             catch (Exception ex)
             {
-                // A connection failure is only shown to the user. Fields created before the
-                // failure stay set, and the fields after it remain null, so later calls may fail.
+                // A connection failure is shown to the user and passed on, so that nothing is
+                // published through fields that were left null.
                 MessageBox.Show(ex.Message);
+                throw;
             }
         }
         public void DeInit()
