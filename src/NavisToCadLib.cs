@@ -202,7 +202,7 @@ namespace NavisToCadLib
             // Runs on both paths, after the commit; no finally block protects it, so an exception
             // leaves the connection open.
             converter.DeInit(); // отключение от БД
-            progressForm.Hide(); // скрытие окна состояния
+            progressForm.Close(); // закрытие окна состояния
             DateTime endTime = DateTime.Now; // время завершения публикации
             MessageBox.Show("Публикация завершена" + "\nНачало публикации: " + startTime.TimeOfDay.ToString() + "\nКонец публикации: " + endTime.TimeOfDay.ToString());
 
