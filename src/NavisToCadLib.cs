@@ -86,10 +86,10 @@ namespace NavisToCadLib
 
             // These values are filled by the login dialog through ref, and then passed to both the
             // database and the converter.
-            string user = "", pass = "", dbname = "", dbpath = ""; //сведения для подключения к БД
+            string user = "", dbname = "", pass = "", dbpath = ""; //сведения для подключения к БД
             
 
-            if (!mstManagedAPI.mstUI.ShowLoginDlg(Autodesk.Navisworks.Api.Application.Gui.MainWindow.Handle, ref dbpath, ref pass, ref user, ref dbname)) //вывод окна выбора БД
+            if (!mstManagedAPI.mstUI.ShowLoginDlg(Autodesk.Navisworks.Api.Application.Gui.MainWindow.Handle, ref dbpath, ref dbname, ref user, ref pass)) //вывод окна выбора БД
             {
                 return 0;
             }
@@ -98,7 +98,7 @@ namespace NavisToCadLib
 
             // This connection is used only by the options dialog; it is closed whichever button is
             // pressed, and the converter opens its own connection in Init.
-            db.Connect(dbpath, pass, user, dbname, false); //Подключение к БД
+            db.Connect(dbpath, dbname, user, pass, false); //Подключение к БД
 
             PubOptsDlg PubOpts = new PubOptsDlg(db); //Окно общих опций публикации
 
@@ -118,7 +118,7 @@ namespace NavisToCadLib
             
             //Сведения для подключения к базе данных и опции публикации
            
-            converter.Init(dbpath, pass, user, dbname, PubOpts.CoordGridName); // Подключение к БД, создание нового проекта
+            converter.Init(dbpath, dbname, user, pass, PubOpts.CoordGridName); // Подключение к БД, создание нового проекта
             // Only the first model of the document is published in both branches; other models are
             // ignored.
             if (PubOpts.PublishInLandSurface == false)
