@@ -70,25 +70,23 @@ namespace NavisToCadLib
             // ends the whole loop, so later siblings of that level are not visited either.
             foreach (ModelItem item in rootItem.Children)
             {
-                rootItem = item;
-                if (rootItem.HasGeometry)
+                if (item.HasGeometry)
                     return; // продолжение присутствует только по иерархии без геометрии
                 List<string> addedParamNames = new List<string>();
-                if (rootItem.DisplayName != null && rootItem.DisplayName != "")
+                if (item.DisplayName != null && item.DisplayName != "")
                 {
                     string             itemName = "";
-                    var                childCsEl = new CSElement();
-                    if (rootItem.DisplayName != null)
-                        itemName = rootItem.DisplayName;
-                    childCsEl = rootCsEl.AddChild(itemName);
+                    if (item.DisplayName != null)
+                        itemName = item.DisplayName;
+                    var childCsEl = rootCsEl.AddChild(itemName);
 
                     childCsEl.Id = m_PubCounter;
                     m_PubCounter++;
 
                     // Items are keyed by GetHashCode, and the first id stored for a key wins.
                     // PublishModelItem later looks up the same hash to find the owner object id.
-                    if (!m_PublishedItemsParIDs.ContainsKey(rootItem.GetHashCode()))
-                        m_PublishedItemsParIDs.Add(rootItem.GetHashCode(), m_CurPubObjId);
+                    if (!m_PublishedItemsParIDs.ContainsKey(item.GetHashCode()))
+                        m_PublishedItemsParIDs.Add(item.GetHashCode(), m_CurPubObjId);
                     // Advances the expected object id even when the key already existed, so the
                     // ids stay in step with the order of publication.
                     m_CurPubObjId++;
@@ -98,7 +96,7 @@ namespace NavisToCadLib
                     childCsEl.AddParameter("PROJECT_CUSTOM_H_LEVEL", "2. Папка", "Уровень иерархии", ""); // 2
                     childCsEl.AddParameter("USER_ACCESS_GROUPS", "", "", ""); // 3
 
-                    foreach (PropertyCategory property in rootItem.PropertyCategories)
+                    foreach (PropertyCategory property in item.PropertyCategories)
                     {
                         // Categories whose internal name contains "LcO" are skipped entirely.
                         if (property.Name.Contains("LcO"))
@@ -149,7 +147,7 @@ namespace NavisToCadLib
                         prBar.PerformStep();
                     }
 
-                    FillCustomHierarchy(rootItem, childCsEl, prBar);
+                    FillCustomHierarchy(item, childCsEl, prBar);
                 }
             }
         }
@@ -308,8 +306,7 @@ namespace NavisToCadLib
             }
             foreach (ModelItem item in modelItem.Children)
             {
-                modelItem = item;
-                GetModelItems(modelItem, listIndex);
+                GetModelItems(item, listIndex);
             }
         }
 
