@@ -188,9 +188,8 @@ namespace NavisToCadLib
             G = (byte)(m_Color.G * 255);
             B = (byte)(m_Color.B * 255);
 
-            Color = 0;
             // For example, R = 255, G = 128, B = 0 gives 0xFF8000.
-            Color = Color + (R << 16) + (G << 8) + B;
+            Color = (R << 16) + (G << 8) + B;
       }
 
         CSVector3 TransformVertex(InwLTransform3f trMat, CSVector3 Vertex, int w)
